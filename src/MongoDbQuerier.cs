@@ -47,7 +47,7 @@ namespace MongoDBViewer.Classes
                     // Field types are taken from the first record only; a null value is replaced
                     // by a plain object, so its type shows as System.Object rather than failing on
                     // GetType.
-                    properties.AddRange(record.AllProperties().Select(property => new PropertyDetail {Name = property.PropertyName, PropertyType = UtilityFunctions.Nvl(property.Value, new object()).GetType()}));
+                    properties.AddRange(record.AllProperties().Select(property => new PropertyDetail {Name = property.PropertyName, PropertyType = Utility.NVL(property.Value, new object()).GetType()}));
                 }
             }
             return properties;
