@@ -45,7 +45,10 @@ void Serve(TcpClient client, int connectionId)
                 var answer = Answer(command, database, connectionId).ToBson();
                 // OP_REPLY: flags, cursor id, starting from, one document; OP_MSG: flags, section kind 0.
                 var prefix = new byte[legacy ? 20 : 5];
-                prefix[prefix.Length - 4] = (byte)(legacy ? 1 : 0);
+                if (legacy)
+                {
+                    prefix[16] = 1;
+                }
                 writer.Write(16 + prefix.Length + answer.Length);
                 writer.Write(requestId);
                 writer.Write(requestId);
