@@ -222,7 +222,7 @@ namespace MongoDBViewer.Classes
         private static string BuildConnectionString(string host, string port, string database, string userName, string password)
         {
             var up = string.Empty;
-            if (userName != null)
+            if (!string.IsNullOrEmpty(userName))
                 up = userName + ':' + password + '@';
             var h = (string.IsNullOrEmpty(host)) ? "localhost" : host;
             database = (database) ?? string.Empty;

@@ -49,6 +49,7 @@ namespace BackEnd.Tests
         public void GetDatabasesListsTheServersDatabases()
         {
             Assert.Equal(new[] { "shop", "other" }, MongoDbQuerier.GetDatabases(Host, port, "shop", null, null));
+            Assert.Equal(new[] { "shop", "other" }, MongoDbQuerier.GetDatabases(Host, port, "shop", "", ""));
         }
 
         [Fact]
