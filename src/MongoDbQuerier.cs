@@ -74,7 +74,7 @@ namespace MongoDBViewer.Classes
                 var records = response.Find();
                 // Records lacking the id property contribute nothing, and a record holding it more
                 // than once contributes each value.
-                ids.AddRange(records.SelectMany(record => record.AllProperties().Where(propterty => propterty.PropertyName == idPropertyName), (record, propterty) => propterty.Value));
+                ids.AddRange(records.SelectMany(record => record.AllProperties().Where(property => property.PropertyName == idPropertyName), (record, property) => property.Value));
             }
             return ids;
         }
@@ -95,18 +95,18 @@ namespace MongoDBViewer.Classes
                 var maxLength = 0;
                 // The records are enumerated twice, once here to measure names and once below to
                 // format them, so both passes must see the same records.
-                foreach (var property1 in records.SelectMany(record => record.AllProperties()))
+                foreach (var recordProperty in records.SelectMany(record => record.AllProperties()))
                 {
-                    if (property1.PropertyName.Length > maxLength)
+                    if (recordProperty.PropertyName.Length > maxLength)
                     {
-                        maxLength = property1.PropertyName.Length;
+                        maxLength = recordProperty.PropertyName.Length;
                     }
                 }
                 // The name column is padded to one more than the longest property name across all
                 // matched records, e.g. a longest name of 8 gives "{0,-9}", so the "=" signs line
                 // up.
                 var formatString = "{0,-" + (maxLength + 1) + "} \t = \t{1}"; 
-                details.AddRange(records.SelectMany(record => record.AllProperties()).Select(propterty => String.Format(formatString, propterty.PropertyName, propterty.Value)));
+                details.AddRange(records.SelectMany(record => record.AllProperties()).Select(recordProperty => String.Format(formatString, recordProperty.PropertyName, recordProperty.Value)));
             }
             return details;
         }
