@@ -26,8 +26,7 @@ namespace MongoDBViewer.Classes
                 // the catalog list.
                 catalogs.AddRange(collections
                                       .Where(collection => !collection.Name.Contains("$"))
-                                      .Select(collection => new {collection, startIndex = db.Database.DatabaseName.Length + 1})
-                                      .Select(e => e.collection.Name.Substring(e.startIndex)));
+                                      .Select(collection => collection.Name.Substring(db.Database.DatabaseName.Length + 1)));
             }
             return catalogs;
         }
@@ -120,7 +119,7 @@ namespace MongoDBViewer.Classes
                 var response = db.Database.GetCollection<Expando>(catalog);
                 // ToList runs the query while the connection is still open; a lazy result returned
                 // past the using block would be read after disposal.
-                records = (response.Find().ToList());
+                records = response.Find().ToList();
             }
             return records;
         }
@@ -194,8 +193,7 @@ namespace MongoDBViewer.Classes
             var cols = GetCatalogs(ipa, port, database, userName, password);
             foreach (var col in cols)
             {
-                var s = col;
-                var detail = s.Trim();
+                var detail = col.Trim();
                 // Any name containing "system." counts as a system collection, wherever that text
                 // appears in the name.
                 if (detail.Contains("system."))
@@ -207,8 +205,7 @@ namespace MongoDBViewer.Classes
             list.Add(string.Empty);
             foreach (var col in cols)
             {
-                var s = col;
-                var detail = s.Trim();
+                var detail = col.Trim();
                 if (!detail.Contains("system."))
                 {
                     list.Add(new CatalogDetail(detail, "User"));
@@ -224,8 +221,8 @@ namespace MongoDBViewer.Classes
             var up = string.Empty;
             if (!string.IsNullOrEmpty(userName))
                 up = userName + ':' + password + '@';
-            var h = (string.IsNullOrEmpty(host)) ? "localhost" : host;
-            database = (database) ?? string.Empty;
+            var h = string.IsNullOrEmpty(host) ? "localhost" : host;
+            database = database ?? string.Empty;
             return string.Format("mongodb://{0}{1}:{2}/{3}", up, h, port, database);
         }
 
